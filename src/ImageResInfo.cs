@@ -10,7 +10,7 @@ namespace ResourceManager
     /// 图片资源信息结构
     /// </summary>
     [System.Serializable]
-    public class ImageResInfo : BaseFileResInfo
+    public partial class ImageResInfo : BaseFileResInfo
     {
         /// <summary>
         /// Copy constructor, used to keep a record separate from the shipped-list entry it came

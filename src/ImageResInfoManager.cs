@@ -2,14 +2,13 @@ using System;
 using UnityEngine;
 using System.Collections.Generic;
 using WebCommu;
-using Security;
 
 namespace ResourceManager
 {
     /// <summary>
     /// 留意这个结构中凡是存储路径的都使用相对路径
     /// </summary>
-    public class ImageResInfoManager
+    public partial class ImageResInfoManager
     {
         private Dictionary<string, ImageResInfo> m_ImageResInfos;
 

@@ -4,14 +4,13 @@ using System.Collections;
 using System.Collections.Generic;
 using AssetBundles;
 using WebCommu;
-using Security;
 namespace ResourceManager
 {
     /// <summary>
     /// 子产品资源集合类
     /// 每个子产品每时每刻都不允许加载超过两个ModelAssetBundleInfo中的物体
     /// </summary>
-    public class ModelAssetBundleInfoManager
+    public partial class ModelAssetBundleInfoManager
     {
         /// <summary>
         /// Model bundle records keyed by ID. m_PackAbInfos is the shipped package table, used
@@ -192,26 +191,6 @@ namespace ResourceManager
             return m_ABInfos.Count;
         }
         /// <summary>
-        /// 更新信息表
-        /// </summary>
-        /// <param name="id">模型ID</param>
-        /// <param name="ver">版本id</param>
-        /// <param name="desc">描述</param>
-        /// <param name="verdesc">版本描述</param>
-        /// <param name="filepath">存储路径</param>
-        public void UpdateFromDownloadTask(string id, int ver, string desc, string verdesc, string filepath,string prefabName, List<string> dependentVideo,int minScriptsVersion)
-        {
-            bool isupdate = true;
-            if (m_ABInfos.ContainsKey(id))
-            {
-                isupdate = m_ABInfos[id].Update(ver, desc, verdesc, filepath, prefabName, dependentVideo, minScriptsVersion);
-            }
-            else
-            {
-                m_ABInfos.Add(id, new ModelAssetBundleInfo(id, desc, ver, verdesc, (short)FILESTORETYPE.PERSISTENTDATAPATH, filepath, prefabName, dependentVideo,minScriptsVersion));
-            }
-        }
-        /// <summary>
         /// Existing records are updated only when their main prefab appears in m_PackAbInfos, which
         /// must be non-null here. modelresman is not used.
         /// </summary>
@@ -257,43 +236,6 @@ namespace ResourceManager
             // Does not save. The caller decides whether to persist when this returns true.
             return hasupdate;
         }
-        public ModelAssetBundleTask GenTask(WebFileInfo finfo)
-        {
-            if (string.IsNullOrEmpty(finfo.m_ID.Trim()) || finfo.m_Type != (int)WEBFILETYPE.ASSETBUNDLE || finfo.m_FileSize <= 0)
-            {
-                return null;
-            }
-            if (m_ABInfos.ContainsKey(finfo.m_ID))
-            {
-                if (m_ABInfos[finfo.m_ID].CheckUpdate(finfo.m_Ver))
-                {
-                    return new ModelAssetBundleTask(this, finfo);
-                }
-                else
-                {
-                    return null;
-                }
-            }
-            else
-            {
-                return new ModelAssetBundleTask(this, finfo);
-            }
-        }
-
-        /// <summary>
-        /// 生成模型下载任务(模拟下载同时记录信息)
-        /// </summary>
-        /// <param name="id">模型ID</param>
-        /// <returns>模型下载任务</returns>
-        public ModelAssetBundleTask GenErrorTask(string id)
-        {
-            if(string.IsNullOrEmpty(id.Trim())|| m_ABInfos.ContainsKey(id))
-            {
-                return null;
-            }
-            return new ModelAssetBundleTask(id);
-        }
-
         public int AddRef(string id, int pid)
         {
             if (m_ABInfos.ContainsKey(id))
@@ -374,7 +316,7 @@ namespace ResourceManager
                     allfiles.Add(BaseFileResInfo.GetBareFileName(m_ABInfos[key].FilePath));
                     // The check runs before any deletion, so a bundle removed later in this loop
                     // may still be in needscripts. The ContainsKey check further down skips it.
-                    if (m_ABInfos[key].m_MinScriptsVersion > ResourceManager.ResourceManager.inst.ScriptsVersion)
+                    if (m_ABInfos[key].m_MinScriptsVersion > global::ResourceManager.ResourceManager.inst.ScriptsVersion)
                     {
                         needscripts.Add(key);
                     }
@@ -408,7 +350,7 @@ namespace ResourceManager
                         maxs = m_ABInfos[key].m_MinScriptsVersion;
                     }
                 }
-                ErrorHandling.DisplayError("For some new demonstration needs, a new app version (v." + ResourceManager.ResourceManager.inst.GetVersionNameByCodeVersion(maxs) + " or newer) will be required to use.");
+                ErrorHandling.DisplayError("For some new demonstration needs, a new app version (v." + global::ResourceManager.ResourceManager.inst.GetVersionNameByCodeVersion(maxs) + " or newer) will be required to use.");
             }
         }
 

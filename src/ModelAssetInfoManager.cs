@@ -10,59 +10,12 @@ namespace ResourceManager
     /// <summary>
     /// Management class for ModelAssetBundle Assets
     /// </summary>
-    public class ModelAssetBundleInfoManager
+    public partial class ModelAssetBundleInfoManager
     {
-        /// <summary>
-        /// Ensures the Data folder exists before the index path is returned, so the caller can
-        /// create the file without checking first.
-        /// </summary>
-        public static string GetLocalInfoPath()
-        {
-            if (!Directory.Exists(Application.persistentDataPath + "/Data"))
-            {
-                Directory.CreateDirectory(Application.persistentDataPath + "/Data");
-            }
-            return Application.persistentDataPath + "/Data/ModelAssetsInfo.ifo";
-        }
         private static string GetFileStorePath()
         {
-            return Application.persistentDataPath + "/Data/ModelAsset";
+            return Application.persistentDataPath + "/Data/ModelRes";
         }
-        /// <summary>
-        /// Store type 0 resolves to the read-only StreamingAssets copy; any other value resolves to
-        /// the persistent data folder.
-        /// </summary>
-        public static string GetModelFilePath(string fname, short storetype)
-        {
-            if (storetype == 0)
-            {
-                return Application.streamingAssetsPath + "/Data/ModelAsset/" + fname;
-            }
-            else
-            {
-                return Application.persistentDataPath + "/Data/ModelAsset/" + fname;
-            }
-        }
-
-        public static string GetModelFileURL(string fname, short storetype)
-        {
-            if (storetype == 0)
-            {
-                return Application.streamingAssetsPath + "/Data/ModelAsset/" + fname;
-            }
-            else
-            {
-                return Application.persistentDataPath + "/Data/ModelAsset/" + fname;
-            }
-        }
-
-        Dictionary<string, ModelAssetBundleInfo> m_ModelAssetBundleInfos;
-
-        public ModelAssetBundleInfoManager()
-        {
-            m_ModelAssetBundleInfos = new Dictionary<string, ModelAssetBundleInfo>();
-        }
-
         /// <summary>
         /// Builds the manager from the local index. When loading fails (a missing file gives -2, a
         /// corrupt one -1), the prepackaged list seeds the index instead. A valid but empty index
@@ -87,9 +40,9 @@ namespace ResourceManager
 
         public ModelAssetBundleInfo GetModelAssetInfo(string ID)
         {
-            if (m_ModelAssetBundleInfos.ContainsKey(ID))
+            if (m_ABInfos.ContainsKey(ID))
             {
-                return m_ModelAssetBundleInfos[ID];
+                return m_ABInfos[ID];
             }
             else
             {
@@ -97,39 +50,6 @@ namespace ResourceManager
             }
         }
         
-        // Copy all models in Streaming Assets to Persistent Data Path for future use
-        public IEnumerator CopyAllStreamingAssetsRes(MonoBehaviour parent)
-        {
-            // The keys are copied first because the loop writes to the dictionary and yields, and
-            // a live key enumerator would be invalidated.
-            string[] tkeys = new string[m_ModelAssetBundleInfos.Count];
-            m_ModelAssetBundleInfos.Keys.CopyTo(tkeys, 0);
-
-            FileOpResultClass tresult = new FileOpResultClass();
-            
-            // Check the storetype of each target file info
-            // If it is stored in streaming assets folder (0), copy it to persistent data folder
-            foreach (string s in tkeys)
-            {
-                if (m_ModelAssetBundleInfos[s].m_STORETYPE == 0)
-                {
-                    // The result is reset before each copy, so a success left over from the
-                    // previous entry cannot mark this one as copied.
-                    tresult.m_Result = -1;
-                    yield return parent.StartCoroutine(m_ModelAssetBundleInfos[s].CopyToPersistentPath(parent, tresult));
-                    
-                    if (tresult.m_Result > 0)
-                    {
-                        // Type 2 marks a prepackaged model that now lives in persistent storage.
-                        // The index is saved after each copy, so progress survives an interruption
-                        // partway through.
-                        m_ModelAssetBundleInfos[s].m_STORETYPE = 2;
-                        SaveLocalModelAssetInfos();
-                    }
-                }
-            }
-        }
-
         /// <summary>
         /// Save Local ModelAssetBundle Info to local
         /// </summary>
@@ -138,10 +58,10 @@ namespace ResourceManager
             SecureFileWriter tfWriter = new SecureFileWriter();
             tfWriter.CreateFile(ModelAssetBundleInfoManager.GetLocalInfoPath());
 
-            UInt16 tlen = Convert.ToUInt16(m_ModelAssetBundleInfos.Count);
+            UInt16 tlen = Convert.ToUInt16(m_ABInfos.Count);
             tfWriter.Write(BitConverter.GetBytes(tlen), 2);
 
-            foreach (KeyValuePair<string, ModelAssetBundleInfo> tpair in m_ModelAssetBundleInfos)
+            foreach (KeyValuePair<string, ModelAssetBundleInfo> tpair in m_ABInfos)
             {
                 tpair.Value.Serialize(tfWriter);
             }
@@ -154,7 +74,7 @@ namespace ResourceManager
         /// </summary>
         private int LoadLocalModelAssetInfos()
         {
-            m_ModelAssetBundleInfos.Clear();
+            m_ABInfos.Clear();
             if (!File.Exists(ModelAssetBundleInfoManager.GetLocalInfoPath()))
             {
                 return -2;
@@ -184,7 +104,7 @@ namespace ResourceManager
                 {
                     // Recovery from Error
                     tfReader.CloseFile();
-                    m_ModelAssetBundleInfos.Clear();
+                    m_ABInfos.Clear();
                     // ~Recovery from Error
                     return -1;
                 }
@@ -192,11 +112,11 @@ namespace ResourceManager
                 // load. The returned count can therefore be lower than the stored count.
                 if (!string.IsNullOrEmpty(ttkf.m_ID.Trim()) && ttkf.CheckFileValidate())
                 {
-                    m_ModelAssetBundleInfos.Add(ttkf.ID, ttkf);
+                    m_ABInfos.Add(ttkf.ID, ttkf);
                 }
             }
             tfReader.CloseFile();
-            return m_ModelAssetBundleInfos.Count;
+            return m_ABInfos.Count;
         }
 
         /// <summary>
@@ -207,13 +127,13 @@ namespace ResourceManager
         {
             bool tchanged = true;
 
-            if (m_ModelAssetBundleInfos.ContainsKey(id))
+            if (m_ABInfos.ContainsKey(id))
             {
-                tchanged = m_ModelAssetBundleInfos[id].Update(ver, desc, verdesc, filepath, prefabName, dependentVideo, minScriptsVersion);
+                tchanged = m_ABInfos[id].Update(ver, desc, verdesc, filepath, prefabName, dependentVideo, minScriptsVersion);
             }
             else
             {
-                m_ModelAssetBundleInfos.Add(id, new ModelAssetBundleInfo(id, desc, ver, verdesc, (short)1, filepath, prefabName, dependentVideo, minScriptsVersion));
+                m_ABInfos.Add(id, new ModelAssetBundleInfo(id, desc, ver, verdesc, (short)1, filepath, prefabName, dependentVideo, minScriptsVersion));
             }
 
             if (tchanged)
@@ -241,20 +161,20 @@ namespace ResourceManager
                 ModelAssetBundleInfo tfileinfo = list[i];
                 tproductids.Add(tfileinfo.ID);
 
-                if (m_ModelAssetBundleInfos.ContainsKey(tfileinfo.ID))
+                if (m_ABInfos.ContainsKey(tfileinfo.ID))
                 {
                     // The ternary keeps the flag true once any entry has changed.
-                    tdatachanged = m_ModelAssetBundleInfos[tfileinfo.ID].UpdateFromPerpack(tfileinfo) ? true : tdatachanged;
+                    tdatachanged = m_ABInfos[tfileinfo.ID].UpdateFromPerpack(tfileinfo) ? true : tdatachanged;
                 }
                 else
                 {
-                    m_ModelAssetBundleInfos.Add(tfileinfo.ID, new ModelAssetBundleInfo(tfileinfo));
+                    m_ABInfos.Add(tfileinfo.ID, new ModelAssetBundleInfo(tfileinfo));
                     tdatachanged = true;
                 }
             }
 
             // Delete Old Local Only Files
-            foreach (KeyValuePair<string, ModelAssetBundleInfo> tpair in m_ModelAssetBundleInfos)
+            foreach (KeyValuePair<string, ModelAssetBundleInfo> tpair in m_ABInfos)
             {
                 if (!tproductids.Contains(tpair.Key))
                 {
@@ -268,8 +188,8 @@ namespace ResourceManager
             // dictionary would throw.
             for (int i = 0; i < tDeleteids.Count; i++)
             {
-                m_ModelAssetBundleInfos[tDeleteids[i]].ForceDeleteFile();
-                m_ModelAssetBundleInfos.Remove(tDeleteids[i]);
+                m_ABInfos[tDeleteids[i]].ForceDeleteFile();
+                m_ABInfos.Remove(tDeleteids[i]);
                 tdatachanged = true;
             }
 
@@ -291,10 +211,10 @@ namespace ResourceManager
                 return null;
             }
             
-            if (m_ModelAssetBundleInfos.ContainsKey(finfo.m_ID))
+            if (m_ABInfos.ContainsKey(finfo.m_ID))
             {
                 // A known ID gets a task only when CheckUpdate accepts the offered version.
-                if (m_ModelAssetBundleInfos[finfo.m_ID].CheckUpdate(finfo.m_Ver))
+                if (m_ABInfos[finfo.m_ID].CheckUpdate(finfo.m_Ver))
                 {
                     return new ModelAssetBundleDownloadTask(this, finfo);
                 }
@@ -312,7 +232,7 @@ namespace ResourceManager
         public ModelAssetBundleDownloadTask GenErrorTask(string id)
         {
             // An error task is made only for IDs not already in the index.
-            if(string.IsNullOrEmpty(id.Trim()) || m_ModelAssetBundleInfos.ContainsKey(id))
+            if(string.IsNullOrEmpty(id.Trim()) || m_ABInfos.ContainsKey(id))
             {
                 return null;
             }
@@ -322,109 +242,6 @@ namespace ResourceManager
             }
         }
         
-        /// <summary>
-        /// Returns 1 if the reference was added, 0 if AddRefID refused it, and -1 if the id is
-        /// unknown. DecRef uses the same codes.
-        /// </summary>
-        public int AddRef(string id, int pid)
-        {
-            if (m_ModelAssetBundleInfos.ContainsKey(id))
-            {
-                if (m_ModelAssetBundleInfos[id].AddRefID(pid))
-                {
-                    return 1;
-                }
-                else
-                {
-                    return 0;
-                }
-            }
-            return -1;
-        }
-
-        public int DecRef(string id, int pid)
-        {
-            if (m_ModelAssetBundleInfos.ContainsKey(id))
-            {
-                if (m_ModelAssetBundleInfos[id].RemoveRefID(pid))
-                {
-                    return 1;
-                }
-                else
-                {
-                    return 0;
-                }
-            }
-            return -1;
-        }
-
-        /// <summary>
-        /// Removes the product from every model and returns how many models held it.
-        /// </summary>
-        public int DecRef(int pid)
-        {
-            string[] tkeys = new string[m_ModelAssetBundleInfos.Count];
-            m_ModelAssetBundleInfos.Keys.CopyTo(tkeys, 0);
-
-            int tcount = 0;
-            foreach (string s in tkeys)
-            {
-                tcount += m_ModelAssetBundleInfos[s].RemoveRefID(pid) ? 1 : 0;
-            }
-            return tcount;
-        }
-
-        public void ClearRef()
-        {
-            string[] tkeys = new string[m_ModelAssetBundleInfos.Count];
-            m_ModelAssetBundleInfos.Keys.CopyTo(tkeys, 0);
-
-            foreach (string s in tkeys)
-            {
-                m_ModelAssetBundleInfos[s].ClearRef();
-            }
-        }
-
-        /// <summary>
-        /// Removes entries with no references whose file delete succeeded, then clears stray files
-        /// in the store folder. The file set is collected before any removal, so the files of
-        /// entries removed in this pass are also absent from it.
-        /// </summary>
-        public IEnumerator ClearNoUseFiles(MonoBehaviour parent, FileOpResultClass result)
-        {
-            result.m_Result = 0;
-            string[] tkeys = new string[m_ModelAssetBundleInfos.Count];
-            m_ModelAssetBundleInfos.Keys.CopyTo(tkeys, 0);
-
-            HashSet<string> allfiles = new HashSet<string>();
-            allfiles.Clear();
-
-            foreach (string s in tkeys)
-            {
-                // Only non-streaming entries have files under the persistent store, so only those
-                // are kept off the wide clean.
-                if (m_ModelAssetBundleInfos[s].m_STORETYPE > 0)
-                {
-                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_ModelAssetBundleInfos[s].FilePath));
-                }
-                if (m_ModelAssetBundleInfos[s].RefCount <= 0 && m_ModelAssetBundleInfos[s].DeleteFile())
-                {
-                    m_ModelAssetBundleInfos.Remove(s);
-                    // The result is counted here and then reset by ClearWideFiles, because this
-                    // method sets m_Result to 0 before it runs.
-                    result.m_Result += 1;
-                    yield return null;
-                }
-            }
-            if (result.m_Result > 0)
-            {
-                // Save changed data
-                SaveLocalModelAssetInfos();
-            }
-
-            yield return parent.StartCoroutine(BaseFileResInfo.ClearWideFiles(allfiles, ModelAssetBundleInfoManager.GetFileStorePath(), result));
-        }
-
 
 
         /// <summary>
@@ -434,16 +251,16 @@ namespace ResourceManager
         {
             result.m_Result = 0;
 
-            string[] tkeys = new string[m_ModelAssetBundleInfos.Count];
-            m_ModelAssetBundleInfos.Keys.CopyTo(tkeys, 0);
+            string[] tkeys = new string[m_ABInfos.Count];
+            m_ABInfos.Keys.CopyTo(tkeys, 0);
 
             HashSet<string> allfiles = new HashSet<string>();
             allfiles.Clear();
             foreach (string s in tkeys)
             {
-                if (m_ModelAssetBundleInfos[s].m_STORETYPE > 0)
+                if (m_ABInfos[s].m_STORETYPE > 0)
                 {
-                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_ModelAssetBundleInfos[s].FilePath));
+                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_ABInfos[s].FilePath));
                 }
             }
             yield return parent.StartCoroutine(BaseFileResInfo.ClearWideFiles(allfiles, ModelAssetBundleInfoManager.GetFileStorePath(), result));
