@@ -59,6 +59,8 @@ namespace ResourceManager
                     return DownloadTaskStat.Error;
                 case DownloadManager.c_DOWNLOAD_CRCFAILED:
                     return DownloadTaskStat.Error;
+                case DownloadManager.c_DOWNLOAD_FILESTOREFAILED:
+                    return DownloadTaskStat.Error;
                 case DownloadManager.c_DOWNLOAD_SUCCEED:
                     progress = 0.9f;
                     return DownloadTaskStat.Downloading;
@@ -222,6 +224,8 @@ namespace ResourceManager
                 case DownloadManager.c_DOWNLOAD_NETFAILED:
                     return DownloadTaskStat.Error;
                 case DownloadManager.c_DOWNLOAD_CRCFAILED:
+                    return DownloadTaskStat.Error;
+                case DownloadManager.c_DOWNLOAD_FILESTOREFAILED:
                     return DownloadTaskStat.Error;
                 case DownloadManager.c_DOWNLOAD_SUCCEED:
                     progress = 0.9f;
