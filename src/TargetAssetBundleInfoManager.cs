@@ -4,8 +4,6 @@ using System.IO;
 using System.Text;
 using UnityEngine;
 using WebCommu;
-using ThreadTask2;
-using SecureModule;
 
 namespace ResourceManager {
     /// <summary>
