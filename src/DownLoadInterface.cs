@@ -269,13 +269,12 @@ namespace ResourceManager
 
         private void M_DownloadClient_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            if (e.Cancelled)
+            if (e.Cancelled || e.Error != null)
             {
                 m_DownloadStat = DownloadManager.c_DOWNLOAD_NETFAILED;
                 return;
             }
-            // 3 means the download completed. Errors other than cancellation also reach this line
-            // and are caught later by the size and CRC checks.
+            // 3 means the download completed.
             m_DownloadStat = 3;
         }
 
