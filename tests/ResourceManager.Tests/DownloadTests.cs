@@ -209,10 +209,10 @@ namespace ResourceManager.Tests
             using TestHost host = new TestHost();
             using TestServer http = new TestServer();
             ResourceManager rm = host.Start();
-            WebFileInfo target = host.ServerFile("tar_b", ResourceType.TargetBundle, TestHost.TargetBundle("TargetB", 1));
-            target.m_FileURL = http.Url + "slow";
-            WebFileInfo model = host.ServerFile("mod_b", ResourceType.ModelBundle, TestHost.ModelBundle("ModelB", 1));
-            model.m_FileURL = http.Url + "slow";
+            WebFileInfo target = host.ServerFile("tar_b", ResourceType.TargetBundle, TestHost.TargetBundle("TargetB", 1), 1, "", http);
+            target.m_FileURL = target.m_FileURL.Replace(http.Url, http.Url + "slow/");
+            WebFileInfo model = host.ServerFile("mod_b", ResourceType.ModelBundle, TestHost.ModelBundle("ModelB", 1), 1, "", http);
+            model.m_FileURL = model.m_FileURL.Replace(http.Url, http.Url + "slow/");
             IDownloadInterf[] slow = { rm.m_TargetAssetBundleInfoManager.GenTask(target), rm.m_ModelAssetBundleInfoManager.GenTask(model) };
             foreach (IDownloadInterf task in slow)
             {

@@ -196,8 +196,8 @@ namespace ResourceManager.Tests
     }
 
     /// <summary>
-    /// An HTTP server on 127.0.0.1 at a free port, serving Files; "slow" sends a little of a large
-    /// body and then stalls.
+    /// An HTTP server on 127.0.0.1 at a free port, serving Files; under "slow/" a file stalls for a
+    /// second halfway.
     /// </summary>
     public sealed class TestServer : IDisposable
     {
@@ -238,16 +238,17 @@ namespace ResourceManager.Tests
             try
             {
                 string name = context.Request.Url.AbsolutePath.TrimStart('/');
-                if (name == "slow")
+                bool slow = name.StartsWith("slow/");
+                if (Files.TryGetValue(slow ? name.Substring(5) : name, out byte[] data))
                 {
-                    context.Response.ContentLength64 = 1 << 20;
-                    await context.Response.OutputStream.WriteAsync(new byte[1024]);
-                    await context.Response.OutputStream.FlushAsync();
-                    await Task.Delay(5000);
-                }
-                else if (Files.TryGetValue(name, out byte[] data))
-                {
-                    await context.Response.OutputStream.WriteAsync(data);
+                    context.Response.ContentLength64 = data.Length;
+                    await context.Response.OutputStream.WriteAsync(data, 0, data.Length / 2);
+                    if (slow)
+                    {
+                        await context.Response.OutputStream.FlushAsync();
+                        await Task.Delay(1000);
+                    }
+                    await context.Response.OutputStream.WriteAsync(data, data.Length / 2, data.Length - data.Length / 2);
                 }
                 else
                 {
