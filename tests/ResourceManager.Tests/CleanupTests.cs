@@ -8,8 +8,6 @@ namespace ResourceManager.Tests
 {
     public class CleanupTests
     {
-        private const string c_VideoExtra = "{\"VideoLength\":1,\"VideoWidth\":2,\"VideoHeight\":3}";
-
         [Fact]
         public void ClearNoUseFilesDeletesUnreferencedDownloadsAndStrayFiles()
         {
@@ -46,7 +44,7 @@ namespace ResourceManager.Tests
                 host.ServerFile("mod_c", ResourceType.ModelBundle, TestHost.ModelBundle("ModelC", 10203)),
                 host.ServerFile("dset_b", ResourceType.DatasetPak, TestHost.DatasetPackage("d", "x")),
                 host.ServerFile("img_b", ResourceType.ImageRes, TestHost.ImageBundle("b")),
-                host.ServerFile("vid_b", ResourceType.VideoRes, "video b", 1, c_VideoExtra));
+                host.ServerFile("vid_b", ResourceType.VideoRes, "video b", 1, TestHost.VideoExtra));
             rm.m_ModelAssetBundleInfoManager.AddRef("mod_c", 1);
             foreach (string folder in new[] { "ModelRes", "Dataset", "ImageRes", "VideoRes" })
             {
@@ -124,7 +122,7 @@ namespace ResourceManager.Tests
                 host.ServerFile("mod_b", ResourceType.ModelBundle, TestHost.ModelBundle("ModelB", 1)),
                 host.ServerFile("dset_b", ResourceType.DatasetPak, TestHost.DatasetPackage("d", "x")),
                 host.ServerFile("img_b", ResourceType.ImageRes, TestHost.ImageBundle("b")),
-                host.ServerFile("vid_b", ResourceType.VideoRes, "video b", 1, c_VideoExtra));
+                host.ServerFile("vid_b", ResourceType.VideoRes, "video b", 1, TestHost.VideoExtra));
             FileOpResultClass result = new FileOpResultClass();
             string[] folders = { "TargetAsset", "ModelRes", "ModelRes", "Dataset", "ImageRes", "VideoRes" };
             IEnumerator<System.Collections.IEnumerator> sweeps = new List<System.Collections.IEnumerator>

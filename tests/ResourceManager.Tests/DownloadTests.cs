@@ -10,8 +10,6 @@ namespace ResourceManager.Tests
 {
     public class DownloadTests
     {
-        private const string c_VideoExtra = "{\"VideoLength\":12.5,\"VideoWidth\":1280,\"VideoHeight\":720}";
-
         [Fact]
         public void ANewerTargetBundleDownloadsOverHttpAndIsRegistered()
         {
@@ -82,7 +80,7 @@ namespace ResourceManager.Tests
             using TestHost host = new TestHost();
             using TestServer http = new TestServer();
             host.Start();
-            WebFileInfo file = host.ServerFile("vid_a", ResourceType.VideoRes, "video a, version 2", 2, c_VideoExtra, http);
+            WebFileInfo file = host.ServerFile("vid_a", ResourceType.VideoRes, "video a, version 2", 2, TestHost.VideoExtra, http);
             Assert.Equal(new[] { "17 vid_a" }, host.Update(file));
 
             VideoAssetFileInfo info = host.Start().m_VideoAssetFileInfoManager.GetVideoAssetInfo("vid_a");
@@ -113,7 +111,7 @@ namespace ResourceManager.Tests
             image.m_FileSize += 1;
             WebFileInfo dataset = host.ServerFile("dset_b", ResourceType.DatasetPak, TestHost.DatasetPackage("d", "x"));
             dataset.m_FileCRC += 1;
-            WebFileInfo video = host.ServerFile("vid_b", ResourceType.VideoRes, "video b", 1, c_VideoExtra);
+            WebFileInfo video = host.ServerFile("vid_b", ResourceType.VideoRes, "video b", 1, TestHost.VideoExtra);
             video.m_FileSize -= 1;
 
             IDownloadInterf[] tasks =

@@ -91,7 +91,7 @@ namespace ResourceManager.Tests
             ResourceManager rm = host.Start();
             host.Update(host.ServerFile("mod_b", ResourceType.ModelBundle, TestHost.ModelBundle("ModelB", 1)),
                 host.ServerFile("dset_b", ResourceType.DatasetPak, TestHost.DatasetPackage("d", "x")),
-                host.ServerFile("vid_b", ResourceType.VideoRes, "video b", 1, "{\"VideoLength\":1,\"VideoWidth\":2,\"VideoHeight\":3}"));
+                host.ServerFile("vid_b", ResourceType.VideoRes, "video b", 1, TestHost.VideoExtra));
             ModelAssetBundleInfo bundled = rm.m_ModelAssetBundleInfoManager.GetModelAssetInfo("mod_a");
             ModelAssetBundleInfo downloaded = rm.m_ModelAssetBundleInfoManager.GetModelAssetInfo("mod_b");
             string sa = Application.streamingAssetsPath;

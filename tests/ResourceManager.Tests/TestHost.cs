@@ -24,6 +24,7 @@ namespace ResourceManager.Tests
     /// </summary>
     public sealed class TestHost : IDisposable
     {
+        public const string VideoExtra = "{\"VideoLength\":12.5,\"VideoWidth\":1280,\"VideoHeight\":720}";
         public readonly string Root;
         public readonly string Server;
         public ResourceManager Manager;
