@@ -359,9 +359,12 @@ namespace ResourceManager
             m_CategoryID = info.m_CategoryID;
             m_DisplayIndex = info.m_DisplayIndex;
             m_TargetAssets.Clear();
-            for (int i = 0; i < info.m_TargetAssets.Count; i++)
+            if (info.m_TargetAssets != null)
             {
-                m_TargetAssets.Add(info.m_TargetAssets[i]);
+                for (int i = 0; i < info.m_TargetAssets.Count; i++)
+                {
+                    m_TargetAssets.Add(info.m_TargetAssets[i]);
+                }
             }
         }
     }

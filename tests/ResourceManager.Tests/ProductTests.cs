@@ -12,9 +12,11 @@ namespace ResourceManager.Tests
             using TestHost host = new TestHost();
             ResourceManager rm = host.Start();
             Assert.True(rm.m_ProductInfoManager.RequestProduct(4));
+            WebProductInfo updated = TestHost.Product(4, ProductInfoType.Product, 2, "img_b");
+            updated.m_TargetAssets = null;
             List<WebProductInfo> server = new List<WebProductInfo>
             {
-                TestHost.Product(1, ProductInfoType.DemoProduct), TestHost.Product(4, ProductInfoType.Product, 2, "img_b"),
+                TestHost.Product(1, ProductInfoType.DemoProduct), updated,
                 TestHost.Product(5, ProductInfoType.Software), TestHost.Product(6, ProductInfoType.Product),
             };
             host.Play(rm.UpdateFromServer(server, new List<WebFileInfo>(), (code, id) => { }));
@@ -24,6 +26,7 @@ namespace ResourceManager.Tests
             Assert.Null(products.GetProduct(3));
             Assert.Equal(2, products.GetProduct(4).m_Ver);
             Assert.Equal("img_b", products.GetProduct(4).m_IconResID);
+            Assert.Empty(products.GetProduct(4).m_TargetAssets);
             Assert.Equal(1, products.GetProduct(4).m_UserRequest);
             Assert.Equal(1, products.GetProduct(5).m_UserRequest);
             Assert.Equal(0, products.GetProduct(6).m_UserRequest);
