@@ -34,8 +34,8 @@ namespace ResourceManager
         /// <returns>返回序列化长度</returns>
         internal static int SerializeString(string str, byte[] outbuffer, ref int startindex)
         {
-            // The results of Trim and Substring are discarded, so the string is written as given.
-            str.Trim();
+            // The string is written trimmed.
+            str = str.Trim();
             int strlen = str.Length;
             if (strlen > 0)
             {
@@ -44,12 +44,12 @@ namespace ResourceManager
                 // Bytes that would overflow outbuffer are skipped, but startindex still advances.
                 // The returned length is the full size, so callers can size a buffer by running
                 // once with a small one.
-                if (startindex < (outbuffer.Length - 4))
+                if (startindex <= (outbuffer.Length - 4))
                 {
                     Buffer.BlockCopy(System.BitConverter.GetBytes(byteBuffer.Length), 0, outbuffer, startindex, 4);
                 }
                 startindex += 4;
-                if (byteBuffer.Length < (outbuffer.Length - startindex))
+                if (byteBuffer.Length <= (outbuffer.Length - startindex))
                 {
                     Buffer.BlockCopy(byteBuffer, 0, outbuffer, startindex, byteBuffer.Length);
                 }
@@ -59,7 +59,7 @@ namespace ResourceManager
             else
             {
                 strlen = 0;
-                if (startindex < (outbuffer.Length - 4))
+                if (startindex <= (outbuffer.Length - 4))
                 {
                     Buffer.BlockCopy(System.BitConverter.GetBytes(strlen), 0, outbuffer, startindex, 4);
                 }
@@ -76,14 +76,13 @@ namespace ResourceManager
         /// <returns></returns>
         internal static int SerializeString(string str, IOutStream OutputStream,int maxlength)
         {
-            // Here too Trim and Substring do not change str, so maxlength has no effect on what is
-            // written.
-            str.Trim();
+            // The string is written trimmed and cut to maxlength characters.
+            str = str.Trim();
             int strlen = str.Length;
             if (strlen > maxlength&& maxlength >= 0)
             {
                 strlen = maxlength;
-                str.Substring(0, maxlength);
+                str = str.Substring(0, maxlength);
             }
             if (strlen > 0)
             {

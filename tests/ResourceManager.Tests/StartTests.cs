@@ -57,5 +57,17 @@ namespace ResourceManager.Tests
             Assert.Equal(0, rm.m_ImageResInfoManager.GetImgResInfo("img_a").m_STORETYPE);
             Assert.Equal(2, rm.m_VideoAssetFileInfoManager.GetVideoAssetInfo("vid_a").m_STORETYPE);
         }
+
+        [Fact]
+        public void AStringFillsABufferSizedByAFirstRun()
+        {
+            int size = 0;
+            ResourceHelperClass.SerializeString("tar_a", new byte[0], ref size);
+            byte[] buffer = new byte[size];
+            int index = 0;
+            ResourceHelperClass.SerializeString("tar_a", buffer, ref index);
+            index = 0;
+            Assert.Equal("tar_a", ResourceHelperClass.DeSerializeString(buffer, ref index, out int result));
+        }
     }
 }
