@@ -185,6 +185,7 @@ namespace ResourceManager
             yield return www;
             if(!string.IsNullOrEmpty(www.error))
             {
+                www.Dispose();
                 cb.Invoke(-2);
                 yield break;
             }
@@ -192,6 +193,7 @@ namespace ResourceManager
             yield return parent.StartCoroutine(crc.ComputeCRC(www.bytes, result));
             if(crccode != result.m_Result)
             {
+                www.Dispose();
                 cb(-1);
                 yield break;
             }
@@ -229,12 +231,14 @@ namespace ResourceManager
 			yield return www;
 			if(!string.IsNullOrEmpty(www.error))
 			{
+				www.Dispose();
 				result.m_Result = (int)(-2);
 				yield break;
 			}
 			int fsize = www.bytes.Length;
 			if(fsize <= 0)
 			{
+				www.Dispose();
 				result.m_Result = (int)(-1);
                 yield break;
 			}
