@@ -12,7 +12,7 @@ namespace ResourceManager
     /// Perform downloading of 1 single dataset package, which consists of 2 files.
     /// 
     /// </summary>
-    public class DatasetDownloadTask : DownloadBaseClass_2
+    public class DatasetDownloadTask : WebClientDownloadBaseClass
     {
         private DatasetInfoManager m_Manager;
         private string m_DestFilename;
@@ -324,7 +324,7 @@ namespace ResourceManager
     /// Perform downloading of 1 single dataset package, which consists of 2 files.
     /// 
     /// </summary>
-    public class DatasetDownloadTask2 : DownloadBaseClass_1
+    public class DatasetWWWDownloadTask : WWWDownloadBaseClass
     {
         private DatasetInfoManager m_Manager;
         private string m_DestFilename;
@@ -332,7 +332,7 @@ namespace ResourceManager
         private int m_NewVer;
         private string m_VerDesc;
         
-        internal DatasetDownloadTask2(string id) : base()
+        internal DatasetWWWDownloadTask(string id) : base()
         {
             m_Manager = null;
             m_DestFilename = "";
@@ -344,7 +344,7 @@ namespace ResourceManager
             m_Desc = "";
             m_VerDesc = "";
         }
-        internal DatasetDownloadTask2(DatasetInfoManager manager, WebFileInfo fileinfo) : base()
+        internal DatasetWWWDownloadTask(DatasetInfoManager manager, WebFileInfo fileinfo) : base()
         {
             m_Manager = manager;
             m_DestFilename = "dset_" + ResourceHelperClass.GetGUIDName();

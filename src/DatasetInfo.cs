@@ -309,7 +309,7 @@ namespace ResourceManager
 		/// Unlike ClearWideFiles, this compares full paths, so registeredfiles must hold paths in
 		/// the form Directory.GetFiles returns them.
 		/// </summary>
-		internal static int ClearWideFiles2(HashSet<string> registeredfiles, string folder)
+		internal static int ClearWideFilesByFullPath(HashSet<string> registeredfiles, string folder)
 		{
 			int ret = (int)(0);
 			string[] ArrayFiles = Directory.GetFiles(folder, "*.*");
@@ -323,7 +323,7 @@ namespace ResourceManager
 			}
 			return ret;
 		}
-		internal static IEnumerator ClearWideFiles2(HashSet<string> registeredfiles, string folder, FileOpResultClass result)
+		internal static IEnumerator ClearWideFilesByFullPath(HashSet<string> registeredfiles, string folder, FileOpResultClass result)
 		{
 			string[] ArrayFiles = Directory.GetFiles(folder, "*.*");
 			yield return null;

@@ -15,7 +15,7 @@ namespace ResourceManager
     /// the server's values, then runs the subclass hooks. m_StatInt is 0 while pending and 1 while
     /// downloading; other values come from the DownloadManager codes.
     /// </summary>
-    public abstract class DownloadBaseClass_1:IDownloadInterf
+    public abstract class WWWDownloadBaseClass:IDownloadInterf
     {
         protected WWW m_WWW;
         protected string m_ID;
@@ -174,7 +174,7 @@ namespace ResourceManager
     /// WebClient-based download straight to m_tempFilename. The event handlers set m_DownloadStat,
     /// and the coroutine polls it each frame.
     /// </summary>
-    public abstract class DownloadBaseClass_2:IDownloadInterf
+    public abstract class WebClientDownloadBaseClass:IDownloadInterf
     {
         private WebClient m_DownloadClient;
 
@@ -189,7 +189,7 @@ namespace ResourceManager
         protected int m_DownloadStat;
         protected int m_StatInt;
 
-        protected DownloadBaseClass_2()
+        protected WebClientDownloadBaseClass()
         {
             m_Progress = 0.0f;
             m_DownloadClient = null;
@@ -393,7 +393,7 @@ namespace ResourceManager
     /// Downloads an image bundle under a new unique name, so the current file stays usable until
     /// the record switches over.
     /// </summary>
-    public class ImageResDownloadTask : DownloadBaseClass_1
+    public class ImageResDownloadTask : WWWDownloadBaseClass
     {
         private ImageResInfoManager m_Manager;
         private string m_DestFilename;

@@ -276,7 +276,7 @@ namespace ResourceManager
     /// <summary>
     /// DownloadTask of a ModelAssetBundle File
     /// </summary>
-    public class ModelAssetBundleDownloadTask : DownloadBaseClass_2
+    public class ModelAssetBundleDownloadTask : WebClientDownloadBaseClass
     {
         public List<string> m_DependentVideoAssets = new List<string>();
         int m_MinScriptsVersion = 0;

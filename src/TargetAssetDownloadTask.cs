@@ -7,7 +7,7 @@ using WebCommu;
 
 namespace ResourceManager
 {
-	public class TargetAssetDownloadTask : DownloadBaseClass_1
+	public class TargetAssetDownloadTask : WWWDownloadBaseClass
 	{
 		private TargetAssetBundleInfoManager m_Manager;
 

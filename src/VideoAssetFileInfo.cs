@@ -258,7 +258,7 @@ namespace ResourceManager {
     /// Downloads one video under a fresh GUID-based name via a .tmp file, and registers it with the
     /// manager after the CRC check passes.
     /// </summary>
-    public class VideoAssetDownloadTask: DownloadBaseClass_2 {
+    public class VideoAssetDownloadTask: WebClientDownloadBaseClass {
         private VideoAssetFileInfoManager m_Manager;
         private string m_DestFilename;
         private string m_Desc;
