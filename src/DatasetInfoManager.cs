@@ -305,9 +305,9 @@ namespace ResourceManager
             string[] datakeys = new string[m_DatasetInfos.Count];
             m_DatasetInfos.Keys.CopyTo(datakeys, 0);
             int ret = 0;
-            foreach (string addtr in datakeys)
+            foreach (string key in datakeys)
             {
-                ret += m_DatasetInfos[addtr].RemoveRefID(pid) ? 1 : 0;
+                ret += m_DatasetInfos[key].RemoveRefID(pid) ? 1 : 0;
             }
             return ret;
         }
@@ -317,9 +317,9 @@ namespace ResourceManager
         {
             string[] datakeys = new string[m_DatasetInfos.Count];
             m_DatasetInfos.Keys.CopyTo(datakeys, 0);
-            foreach (string addtr in datakeys)
+            foreach (string key in datakeys)
             {
-                m_DatasetInfos[addtr].ClearRef();
+                m_DatasetInfos[key].ClearRef();
             }
         }
 
@@ -333,20 +333,20 @@ namespace ResourceManager
             HashSet<string> allfiles = new HashSet<string>();
             allfiles.Clear();
 
-            foreach (string ddr in itemkeys)
+            foreach (string key in itemkeys)
             {
                 // Both the .dat and .xml names of each persistent dataset are kept, so
                 // ClearWideFiles leaves every dataset pair intact.
-                if (m_DatasetInfos[ddr].m_STORETYPE > (short)FileResStoreType.StoreType_STAssets)
+                if (m_DatasetInfos[key].m_STORETYPE > (short)FileResStoreType.StoreType_STAssets)
                 {
-                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_DatasetInfos[ddr].DatFilePath));
-                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_DatasetInfos[ddr].XmlFilePath));
+                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_DatasetInfos[key].DatFilePath));
+                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_DatasetInfos[key].XmlFilePath));
                 }
 
-                if ((m_DatasetInfos[ddr].RefCount <= 0)
-                    && m_DatasetInfos[ddr].DeleteFile())
+                if ((m_DatasetInfos[key].RefCount <= 0)
+                    && m_DatasetInfos[key].DeleteFile())
                 {
-                    m_DatasetInfos.Remove(ddr);
+                    m_DatasetInfos.Remove(key);
                     result.m_Result++;
                     yield return null;
                 }
@@ -366,12 +366,12 @@ namespace ResourceManager
             m_DatasetInfos.Keys.CopyTo(itemkeys, 0);
             HashSet<string> allfiles = new HashSet<string>();
             allfiles.Clear();
-            foreach (string ddr in itemkeys)
+            foreach (string key in itemkeys)
             {
-                if (m_DatasetInfos[ddr].m_STORETYPE > 0)
+                if (m_DatasetInfos[key].m_STORETYPE > 0)
                 {
-                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_DatasetInfos[ddr].DatFilePath));
-                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_DatasetInfos[ddr].XmlFilePath));
+                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_DatasetInfos[key].DatFilePath));
+                    allfiles.Add(BaseFileResInfo.GetBareFileName(m_DatasetInfos[key].XmlFilePath));
                 }
             }
             yield return parent.StartCoroutine(BaseFileResInfo.ClearWideFiles(allfiles, GetFileStorePath(), result));

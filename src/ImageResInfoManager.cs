@@ -137,17 +137,17 @@ namespace ResourceManager
         /// </summary>
         public void SaveLocalImgResInfos()
         {
-            SecureFileWriter fr = new SecureFileWriter();
-            fr.CreateFile(GetLocalInfoPath());
+            SecureFileWriter writer = new SecureFileWriter();
+            writer.CreateFile(GetLocalInfoPath());
             // Convert.ToUInt16 throws OverflowException once there are more than 65535 records.
             UInt16 headnum = Convert.ToUInt16(m_ImageResInfos.Count);
 
-            fr.Write(System.BitConverter.GetBytes(headnum), 2);
+            writer.Write(System.BitConverter.GetBytes(headnum), 2);
             foreach (KeyValuePair<string, ImageResInfo> kvp in m_ImageResInfos)
             {
-                kvp.Value.Serialize(fr);
+                kvp.Value.Serialize(writer);
             }
-            fr.SaveFile();
+            writer.SaveFile();
         }
 
         /// <summary>

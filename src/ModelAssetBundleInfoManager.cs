@@ -136,16 +136,16 @@ namespace ResourceManager
         /// </summary>
         public void SaveLocal3DModelAssetBundleInfo()
         {
-            SecureFileWriter fr = new SecureFileWriter();
-            fr.CreateFile(GetLocalInfoPath());
+            SecureFileWriter writer = new SecureFileWriter();
+            writer.CreateFile(GetLocalInfoPath());
             ushort headnum = Convert.ToUInt16(this.m_ABInfos.Count);
 
-            fr.Write(System.BitConverter.GetBytes(headnum), 2);
+            writer.Write(System.BitConverter.GetBytes(headnum), 2);
             foreach (KeyValuePair<string, ModelAssetBundleInfo> kvp in this.m_ABInfos)
             {
-                kvp.Value.Serialize(fr);
+                kvp.Value.Serialize(writer);
             }
-            fr.SaveFile();
+            writer.SaveFile();
         }
 
         /// <summary>
@@ -304,7 +304,7 @@ namespace ResourceManager
             result.m_Result = 0;
             string[] keyarr = new string[m_ABInfos.Count];
             m_ABInfos.Keys.CopyTo(keyarr, 0);
-            ModelResCoroutine mcoutine = new ModelResCoroutine();
+            ModelResCoroutine rescoroutine = new ModelResCoroutine();
             HashSet<string> allfiles = new HashSet<string>();
             allfiles.Clear();
             HashSet<string> needscripts = new HashSet<string>();
@@ -329,7 +329,7 @@ namespace ResourceManager
                         ++result.m_Result;
                         // The pack data is removed through ModelResCoroutine after the file is
                         // deleted.
-                        yield return parent.StartCoroutine(mcoutine.DelModelABPack(key));
+                        yield return parent.StartCoroutine(rescoroutine.DelModelABPack(key));
                         yield return null;
                     }
                 }

@@ -99,8 +99,8 @@ namespace ResourceManager
             }
             for (int i = 0; i < tlen; i++)
             {
-                ModelAssetBundleInfo ttkf = new ModelAssetBundleInfo();
-                if (ttkf.DeSerialize(tfReader, tbuffer) < 1)
+                ModelAssetBundleInfo info = new ModelAssetBundleInfo();
+                if (info.DeSerialize(tfReader, tbuffer) < 1)
                 {
                     // Recovery from Error
                     tfReader.CloseFile();
@@ -110,9 +110,9 @@ namespace ResourceManager
                 }
                 // Entries with a blank ID or a failed file check are skipped without failing the
                 // load. The returned count can therefore be lower than the stored count.
-                if (!string.IsNullOrEmpty(ttkf.m_ID.Trim()) && ttkf.CheckFileValidate())
+                if (!string.IsNullOrEmpty(info.m_ID.Trim()) && info.CheckFileValidate())
                 {
-                    m_ABInfos.Add(ttkf.ID, ttkf);
+                    m_ABInfos.Add(info.ID, info);
                 }
             }
             tfReader.CloseFile();
@@ -329,12 +329,12 @@ namespace ResourceManager
         /// </summary>
         protected override IEnumerator PostCRCCheckAction()
         {
-            AssetBundleCreateRequest tformsync = AssetBundle.LoadFromFileAsync(m_tempFilename);
+            AssetBundleCreateRequest abr = AssetBundle.LoadFromFileAsync(m_tempFilename);
 
-            yield return tformsync;
+            yield return abr;
 
-            AssetBundle tserret = tformsync.assetBundle;
-            if (tserret == null)
+            AssetBundle ab = abr.assetBundle;
+            if (ab == null)
             {
                 yield return null;
                 File.Delete(m_tempFilename);
@@ -343,11 +343,11 @@ namespace ResourceManager
             }
             
             // Get Package Info
-            ModelAssetBundlePackageInfo tpackinfo = tserret.LoadAsset<ModelAssetBundlePackageInfo>("PackInfo");
+            ModelAssetBundlePackageInfo tpackinfo = ab.LoadAsset<ModelAssetBundlePackageInfo>("PackInfo");
             if (tpackinfo == null)
             {
                 // Recovery from Error
-                tserret.Unload(false);
+                ab.Unload(false);
                 yield return null;
                 File.Delete(m_tempFilename);
                 m_StatInt = (int)DWLDStatEnum.ERR_MODELASSET;
@@ -367,7 +367,7 @@ namespace ResourceManager
             // Unload File
             yield return null;
             // The bundle must be unloaded before File.Move, or the open file could block the move.
-            tserret.Unload(false);
+            ab.Unload(false);
             yield return null;
             // Copy temp file to dest file
             string dfile = ModelAssetBundleInfoManager.GetModelFilePath(m_DestFilename, 1);

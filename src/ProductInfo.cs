@@ -181,12 +181,12 @@ namespace ResourceManager
                 short tTargetcount = System.BitConverter.ToInt16(tbuffer, 0);
                 for (short i = 0; i < tTargetcount; i++)
                 {
-                    string ttid = ResourceHelperClass.DeSerializeString(InputStream, tbuffer, out clength);
+                    string targetid = ResourceHelperClass.DeSerializeString(InputStream, tbuffer, out clength);
                     if (clength < 0)
                     {
                         return -1;
                     }
-                    m_TargetAssets.Add(ttid);
+                    m_TargetAssets.Add(targetid);
                 }
 
                 if (InputStream.Read(tbuffer, 4) != 4)
@@ -271,12 +271,12 @@ namespace ResourceManager
                 short tTargetcount = System.BitConverter.ToInt16(tempbuffer, 0);
                 for (short i = 0; i < tTargetcount; i++)
                 {
-                    string ttid = ResourceHelperClass.DeSerializeString(InputStream, tempbuffer, out clength);
+                    string targetid = ResourceHelperClass.DeSerializeString(InputStream, tempbuffer, out clength);
                     if (clength < 0)
                     {
                         return -1;
                     }
-                    m_TargetAssets.Add(ttid);
+                    m_TargetAssets.Add(targetid);
                 }
 
                 if (InputStream.Read(tempbuffer, 4) != 4)
