@@ -232,14 +232,14 @@ namespace ResourceManager
 			if(!string.IsNullOrEmpty(www.error))
 			{
 				www.Dispose();
-				result.m_Result = (int)(-2);
+				result.m_Result = -2;
 				yield break;
 			}
 			int fsize = www.bytes.Length;
 			if(fsize <= 0)
 			{
 				www.Dispose();
-				result.m_Result = (int)(-1);
+				result.m_Result = -1;
                 yield break;
 			}
 			int i = 0;
@@ -262,7 +262,7 @@ namespace ResourceManager
 			fs.Dispose();
 			www.Dispose();
 			
-			result.m_Result = (int)(1);
+			result.m_Result = 1;
 			
 		}
 		
@@ -311,7 +311,7 @@ namespace ResourceManager
 		/// </summary>
 		internal static int ClearWideFilesByFullPath(HashSet<string> registeredfiles, string folder)
 		{
-			int ret = (int)(0);
+			int ret = 0;
 			string[] ArrayFiles = Directory.GetFiles(folder, "*.*");
 			for(int i = 0; i < ArrayFiles.Length; i++)
 			{

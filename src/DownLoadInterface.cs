@@ -438,7 +438,7 @@ namespace ResourceManager
         /// </summary>
         protected override IEnumerator PostCRCCheckAction(byte[] data)
         {
-            string filepath = ImageResInfoManager.GetImgFilePath(m_DestFilename, (short)FileResStoreType.StoreType_PersistentDownloadedAsset); ;
+            string filepath = ImageResInfoManager.GetImgFilePath(m_DestFilename, (short)FileResStoreType.StoreType_PersistentDownloadedAsset);
             int loopbytes = 512 * 1024; // 512KB
             int fsize = data.Length;
             int wblock = 0;

@@ -91,7 +91,7 @@ namespace ResourceManager
                 }
                 // A negative count reads as zero dependencies, which still leaves the stream
                 // aligned.
-                short dependentVideoCount = (short)System.BitConverter.ToInt16(buffer, 0);
+                short dependentVideoCount = System.BitConverter.ToInt16(buffer, 0);
                 for (short i = 0; i < dependentVideoCount; i++)
                 {
                     string dependentVideoAsset = ResourceHelperClass.DeSerializeString(InputStream, buffer, out length);
@@ -149,7 +149,7 @@ namespace ResourceManager
                 {
                     return -1;
                 }
-                short dependentVideoCount = (short)System.BitConverter.ToInt16(tempbuffer, 0);
+                short dependentVideoCount = System.BitConverter.ToInt16(tempbuffer, 0);
                 for (short i = 0; i < dependentVideoCount; i++)
                 {
                     string dependentVideoAsset = ResourceHelperClass.DeSerializeString(InputStream, tempbuffer, out length);

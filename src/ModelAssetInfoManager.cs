@@ -133,7 +133,7 @@ namespace ResourceManager
             }
             else
             {
-                m_ABInfos.Add(id, new ModelAssetBundleInfo(id, desc, ver, verdesc, (short)1, filepath, prefabName, dependentVideo, minScriptsVersion));
+                m_ABInfos.Add(id, new ModelAssetBundleInfo(id, desc, ver, verdesc, 1, filepath, prefabName, dependentVideo, minScriptsVersion));
             }
 
             if (tchanged)

@@ -197,7 +197,7 @@ namespace ResourceManager
             long i = 1;
             byte[] arr = Guid.NewGuid().ToByteArray();
             foreach (byte b in arr)
-                i *= ((int)b + 1);
+                i *= (b + 1);
             long outnum = i - DateTime.Now.Ticks;
             return string.Format("{0:x}", outnum);
         }
@@ -206,7 +206,7 @@ namespace ResourceManager
             Int64 i = 1;
             byte[] arr = Guid.NewGuid().ToByteArray();
             foreach (byte b in arr)
-                i *= ((int)b + 1);
+                i *= (b + 1);
             Int64 outnum = i - DateTime.Now.Ticks;
             
             return outnum;

@@ -169,7 +169,7 @@ namespace ResourceManager {
                                                               minScriptsVersion);
             } else {
                 m_TargetAssetBundleInfos.Add(id, new TargetAssetBundleInfo(id, desc, ver, verdesc, 
-                                      (short)1, 
+                                      1, 
                                       filepath, prefabName, dependentModel, 
                                       dependentDataset, minScriptsVersion));
             }

@@ -373,7 +373,7 @@ namespace ResourceManager
             {
                 return null;
             }
-            return new VideoAssetDownloadTask(id); ;
+            return new VideoAssetDownloadTask(id);
 
 
 
