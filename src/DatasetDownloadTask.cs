@@ -71,7 +71,7 @@ namespace ResourceManager
             {
                 srcStream.Dispose();
                 File.Delete(m_tempFilename);
-                m_StatInt = 4;
+                m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
                 yield break;
             }
             
@@ -80,7 +80,7 @@ namespace ResourceManager
             {
                 srcStream.Dispose();
                 File.Delete(m_tempFilename);
-                m_StatInt = 4;
+                m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
                 yield break;
             }
 
@@ -93,7 +93,7 @@ namespace ResourceManager
             {
                 srcStream.Dispose();
                 File.Delete(m_tempFilename);
-                m_StatInt = 4;
+                m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
                 yield break;
             }
             
@@ -119,7 +119,7 @@ namespace ResourceManager
                     File.Delete(m_tempFilename);
                     datfs.Dispose();
                     File.Delete(datfname);
-                    m_StatInt = 4;
+                    m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
                     yield break;
                 }
                 datfs.Write(buffer, 0, i);
@@ -151,7 +151,7 @@ namespace ResourceManager
                     File.Delete(datfname);
                     xmlfs.Dispose();
                     File.Delete(xmlfname);
-                    m_StatInt = 4;
+                    m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
                     yield break;
                 }
                 xmlfs.Write(buffer, 0, i);
@@ -172,7 +172,7 @@ namespace ResourceManager
             File.Delete(m_tempFilename);
             // Status 16 marks a successful split; the temp file is removed only after both outputs
             // are closed.
-            m_StatInt = 16;
+            m_StatInt = DownloadManager.c_DOWNLOAD_SUCCEED;
         }
         /// <summary>
         /// Hands the new version and file name to the manager, then sets status 17.
@@ -180,7 +180,7 @@ namespace ResourceManager
         protected override IEnumerator FinalAction(MonoBehaviour parent)
 		{
 			m_Manager.UpdateFromDownloadTask(this.m_ID, this.m_NewVer, this.m_Desc, this.m_VerDesc, this.m_DestFilename);
-			m_StatInt = 17;
+			m_StatInt = DownloadManager.c_DOWNLOAD_FINISH;
 			yield return null;
 		}
 		
@@ -207,7 +207,7 @@ namespace ResourceManager
 				int i = 0;
 				if(4 != fs.Read(tbuffer, 0, 4))
 				{
-					m_StatInt = 4;
+					m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 					fs.Dispose();
 					yield break;
 				}
@@ -215,7 +215,7 @@ namespace ResourceManager
 				datsize = BitConverter.ToInt32(tbuffer, 0);
 				if(4 != fs.Read(tbuffer, 0, 4))
 				{
-					m_StatInt = 4;
+					m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 					fs.Dispose();
 					yield break;
 				}
@@ -224,7 +224,7 @@ namespace ResourceManager
 				if(datsize <= 0 || xmlsize <= 0 ||
 				   ((datsize+xmlsize+8) != fsize) )
 				{
-					m_StatInt = 4;
+					m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 					fs.Dispose();
 					yield break;
 				}
@@ -246,7 +246,7 @@ namespace ResourceManager
 					i = (datsize > 4096) ? 4096:datsize;
 					if(i != fs.Read(tbuffer, 0, i))
 	                {
-						m_StatInt = 4;
+						m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 						fs.Dispose();
 						fs1.Dispose();
 						if(File.Exists(datfname))
@@ -276,7 +276,7 @@ namespace ResourceManager
 					i = (xmlsize > 4096) ? 4096:xmlsize;
 					if(i != fs.Read(tbuffer, 0, i))
 	                {
-						m_StatInt = 4;
+						m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 						fs.Dispose();
 						if(File.Exists(datfname))
 						{
@@ -303,7 +303,7 @@ namespace ResourceManager
 				fs2.Flush();
 				fs2.Dispose();
 				fs.Dispose();
-				m_StatInt = 16;
+				m_StatInt = DownloadManager.c_DOWNLOAD_SUCCEED;
 				
 				File.Delete(fname);
 			}
@@ -370,7 +370,7 @@ namespace ResourceManager
             int filesize = data.Length;
             if (filesize < 8)
             {
-                m_StatInt = 4;
+                m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
                 yield break;
             }
             int datsize = BitConverter.ToInt32(data, 0);
@@ -378,7 +378,7 @@ namespace ResourceManager
             if(datsize <= 0 || xmlsize <= 0 ||
                 ((datsize + xmlsize + 8) != filesize))
             {
-                m_StatInt = 4;
+                m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
                 yield break;
             }
             
@@ -425,12 +425,12 @@ namespace ResourceManager
             xmlfs.Dispose();
 
             // Status 16 marks a successful split, as in DatasetDownloadTask.
-            m_StatInt = 16;
+            m_StatInt = DownloadManager.c_DOWNLOAD_SUCCEED;
         }
         protected override IEnumerator FinalAction(MonoBehaviour parent)
 		{
 			m_Manager.UpdateFromDownloadTask(this.m_ID, this.m_NewVer, this.m_Desc, this.m_VerDesc, this.m_DestFilename);
-			m_StatInt = 17;
+			m_StatInt = DownloadManager.c_DOWNLOAD_FINISH;
 			yield return null;
 		}
 		
@@ -456,7 +456,7 @@ namespace ResourceManager
 				int i = 0;
 				if(4 != fs.Read(tbuffer, 0, 4))
 				{
-					m_StatInt = 4;
+					m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 					fs.Dispose();
 					yield break;
 				}
@@ -464,7 +464,7 @@ namespace ResourceManager
 				datsize = BitConverter.ToInt32(tbuffer, 0);
 				if(4 != fs.Read(tbuffer, 0, 4))
 				{
-					m_StatInt = 4;
+					m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 					fs.Dispose();
 					yield break;
 				}
@@ -473,7 +473,7 @@ namespace ResourceManager
 				if(datsize <= 0 || xmlsize <= 0 ||
 				   ((datsize+xmlsize+8) != fsize) )
 				{
-					m_StatInt = 4;
+					m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 					fs.Dispose();
 					yield break;
 				}
@@ -495,7 +495,7 @@ namespace ResourceManager
 					i = (datsize > 4096) ? 4096:datsize;
 					if(i != fs.Read(tbuffer, 0, i))
 	                {
-						m_StatInt = 4;
+						m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 						fs.Dispose();
 						fs1.Dispose();
 						if(File.Exists(datfname))
@@ -525,7 +525,7 @@ namespace ResourceManager
 					i = (xmlsize > 4096) ? 4096:xmlsize;
 					if(i != fs.Read(tbuffer, 0, i))
 	                {
-						m_StatInt = 4;
+						m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 						fs.Dispose();
 						if(File.Exists(datfname))
 						{
@@ -552,7 +552,7 @@ namespace ResourceManager
 				fs2.Flush();
 				fs2.Dispose();
 				fs.Dispose();
-				m_StatInt = 16;
+				m_StatInt = DownloadManager.c_DOWNLOAD_SUCCEED;
 				
 				File.Delete(fname);
 			}

@@ -246,7 +246,7 @@ namespace ResourceManager
             // A dataset is accepted only if its ID is non-blank, its type is 4, and it is at least
             // 8 bytes long.
             if (string.IsNullOrEmpty(finfo.m_ID.Trim()) 
-                || (finfo.m_Type != 4)
+                || (finfo.m_Type != (int)ResourceType.DatasetPak)
                 || (finfo.m_FileSize < 8))
             {
                 return null;

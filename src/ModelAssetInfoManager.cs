@@ -206,7 +206,7 @@ namespace ResourceManager
         public ModelAssetBundleDownloadTask GenTask(WebFileInfo finfo)
         {
             // Only type-2 entries with an ID and a positive size become tasks.
-            if (string.IsNullOrEmpty(finfo.m_ID.Trim()) || finfo.m_Type != 2 || finfo.m_FileSize <= 0)
+            if (string.IsNullOrEmpty(finfo.m_ID.Trim()) || finfo.m_Type != (int)ResourceType.ModelBundle || finfo.m_FileSize <= 0)
             {
                 return null;
             }

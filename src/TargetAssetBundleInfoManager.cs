@@ -227,7 +227,7 @@ namespace ResourceManager {
         /// yields a task only when the server version is newer.
         /// </summary>
         public TargetAssetDownloadTask GenTask(WebCommu.WebFileInfo finfo) {
-            if ((string.IsNullOrEmpty(finfo.m_ID.Trim())) || (finfo.m_Type != 1)
+            if ((string.IsNullOrEmpty(finfo.m_ID.Trim())) || (finfo.m_Type != (int)ResourceType.TargetBundle)
                 || (finfo.m_FileSize <= 0)) {
                 return null;
             } else {

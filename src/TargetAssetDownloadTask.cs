@@ -60,7 +60,7 @@ namespace ResourceManager
 			yield return abr;
 			AssetBundle ab = abr.assetBundle;
 			if (null == ab) {
-				m_StatInt = 4;
+				m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 				yield break;
 			} else {
 				TargetAssetBundlePackageInfo packageinfo = ab.LoadAsset<TargetAssetBundlePackageInfo> ("PackInfo");
@@ -68,7 +68,7 @@ namespace ResourceManager
 				{
 					ab.Unload (false);
 					yield return null;
-					m_StatInt = 4;
+					m_StatInt = DownloadManager.c_DOWNLOAD_FILESTOREFAILED;
 					yield break;
 				}
 				// Values are copied out because the bundle is unloaded before the file is written.
@@ -112,7 +112,7 @@ namespace ResourceManager
 		fs.Flush ();
 		fs.Dispose ();
 			// State 16 means the file is stored; FinalAction then records it and sets state 17.
-			m_StatInt = 16;
+			m_StatInt = DownloadManager.c_DOWNLOAD_SUCCEED;
 		}
 
 		protected override IEnumerator FinalAction(MonoBehaviour parent)
@@ -120,7 +120,7 @@ namespace ResourceManager
 			// m_Manager is null for tasks built from an ID alone, so this step needs the
 			// constructor that takes a manager.
 			m_Manager.UpdateFromDownloadTask (m_ID, m_NewVer, m_Desc, m_VerDesc, m_DestFilename, m_PrefabName, m_DependentModelAssets, m_DependentDataset, m_MinScriptsVersion);
-			m_StatInt = 17;
+			m_StatInt = DownloadManager.c_DOWNLOAD_FINISH;
 			yield return null;
 		}
 	}

@@ -316,14 +316,14 @@ namespace ResourceManager {
                 File.Delete(destfile);
             }
             File.Move(m_tempFilename, destfile);
-            m_StatInt = 16;
+            m_StatInt = DownloadManager.c_DOWNLOAD_SUCCEED;
             yield break;
         }
 
         protected override System.Collections.IEnumerator FinalAction(MonoBehaviour parent) {
             m_Manager.UpdateFromDownloadTask(m_ID, m_NewVer, m_Desc, m_VerDesc, m_DestFilename,
                                              m_VideoLength, m_VideoWidth, m_VideoHeight);
-            m_StatInt = 17;
+            m_StatInt = DownloadManager.c_DOWNLOAD_FINISH;
             yield return null;
         }
     }   
