@@ -207,9 +207,7 @@ namespace ResourceManager
             byte[] arr = Guid.NewGuid().ToByteArray();
             foreach (byte b in arr)
                 i *= (b + 1);
-            Int64 outnum = i - DateTime.Now.Ticks;
-            
-            return outnum;
+            return i - DateTime.Now.Ticks;
         }
     }
 }
